@@ -52,18 +52,15 @@ namespace UpdateVICalls.Tests
         [InlineData("18.0", "LabVIEW 18.0 (64-bit) is not supported. The minimum version is 19.0.")]
         public void VIHostThatCantBeUsedStopsTheRun(string labVIEWVersion, string message)
         {
-            string directory = Directory.CreateTempSubdirectory().FullName;
-            File.WriteAllText(Path.Combine(directory, "a.seq"), "<SequenceFile/>");
             string savedVersion = Environment.GetEnvironmentVariable("LABVIEW_DEV_VERSION");
             Environment.SetEnvironmentVariable("LABVIEW_DEV_VERSION", labVIEWVersion);
             try
             {
-                Assert.Equal(message, AppRunner.Run(directory).Trim().Substring(0, message.Length));
+                Assert.Equal(message, AppRunner.Run("/").Trim().Substring(0, message.Length));
             }
             finally
             {
                 Environment.SetEnvironmentVariable("LABVIEW_DEV_VERSION", savedVersion);
-                Directory.Delete(directory, true);
             }
         }
 
