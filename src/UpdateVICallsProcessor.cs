@@ -113,10 +113,11 @@ namespace UpdateVICalls
             }
 
             bool reloadedCall = false;
+            string sequenceFileDirectory = Path.GetDirectoryName(sequenceFilePath);
             foreach (Sequence sequence in sequenceFile.Sequences)
             {
                 foreach (Step step in sequence.Steps)
-                    reloadedCall |= ProcessStep(step, sequenceFilePath + ": " + sequence.Name + ": " + step.Name, Path.GetDirectoryName(sequenceFilePath));
+                    reloadedCall |= ProcessStep(step, sequenceFilePath + ": " + sequence.Name + ": " + step.Name, sequenceFileDirectory);
             }
 
             if (reloadedCall)
@@ -214,16 +215,11 @@ namespace UpdateVICalls
         private void Log(string key, params string[] arguments)
         {
             if (!mConfiguration.ReportErrorsOnly)
-                WriteLogLine(key, arguments);
+                LogError(key, arguments);
         }
 
+        // Error lines are always logged. Each %N in the translated line is replaced by the Nth argument.
         private void LogError(string key, params string[] arguments)
-        {
-            WriteLogLine(key, arguments);
-        }
-
-        // Each %N in the translated line is replaced by the Nth argument.
-        private void WriteLogLine(string key, string[] arguments)
         {
             string message = mTranslator.Translate(key);
             for (int argumentIndex = 0; argumentIndex < arguments.Length; argumentIndex++)
