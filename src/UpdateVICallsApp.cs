@@ -154,7 +154,7 @@ namespace UpdateVICalls
                 {
                     detailedInitializationFailureMessage = mTranslator.Translate("UPDATE_VI_CALLS_APP_COM_EXCEPTION_NOT_REGISTERED");
                     // PrintMessage was being supressed by Updater's silence in all cases. we need to print this message (at least) to inform users of setup issue
-                    PrintMessage(detailedInitializationFailureMessage);
+                    PrintMessage(detailedInitializationFailureMessage, true);
                 }
                 else if (COMex.ErrorCode == Win32Interop.ErrorCodes.CO_E_SERVER_EXEC_FAILURE)
                 {
@@ -711,9 +711,9 @@ namespace UpdateVICalls
 
         private void PrintMessage(string message, bool force)
         {
-            // Silent mode hides everything except forced messages, and only the help text is
-            // forced. Messages printed before "/silent" is parsed, such as constructor errors, are
-            // still shown.
+            // Silent mode hides everything except forced messages: the help text and the setup
+            // error for an unregistered processor. Messages printed before "/silent" is parsed, such
+            // as constructor errors, are still shown.
             if (force || !mSilent)
                 Console.WriteLine(message);
         }

@@ -47,16 +47,17 @@ namespace UpdateVICalls.Tests
         }
 
         [Theory]
-        [InlineData(null, "The VI host is not registered.")]
-        [InlineData("not a version", "The registered version of the VI host is not known")]
-        [InlineData("18.0", "LabVIEW 18.0 (64-bit) is not supported. The minimum version is 19.0.")]
-        public void VIHostThatCantBeUsedStopsTheRun(string labVIEWVersion, string message)
+        [InlineData(null, "The VI host is not registered.", "/")]
+        [InlineData(null, "The VI host is not registered.", "/", "/silent")]
+        [InlineData("not a version", "The registered version of the VI host is not known", "/")]
+        [InlineData("18.0", "LabVIEW 18.0 (64-bit) is not supported. The minimum version is 19.0.", "/")]
+        public void VIHostThatCantBeUsedStopsTheRun(string labVIEWVersion, string message, params string[] args)
         {
             string savedVersion = Environment.GetEnvironmentVariable("LABVIEW_DEV_VERSION");
             Environment.SetEnvironmentVariable("LABVIEW_DEV_VERSION", labVIEWVersion);
             try
             {
-                Assert.Equal(message, AppRunner.Run("/").Trim().Substring(0, message.Length));
+                Assert.Equal(message, AppRunner.Run(args).Trim().Substring(0, message.Length));
             }
             finally
             {
