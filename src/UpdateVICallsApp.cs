@@ -112,11 +112,11 @@ namespace UpdateVICalls
         {
             // The engine is created first, because the license, type palettes and Translator all
             // depend on it.
-            mEngine = (NationalInstruments.TestStand.Interop.API.Engine)new NationalInstruments.TestStand.Interop.API.Engine();
+            mEngine = new Engine();
 
             try
             {
-                mEngine.AcquireLicense(ApplicationLicenses.ApplicationLicenses_TestStandDevelopmentSystem, (int)NationalInstruments.TestStand.Interop.API.LicenseFlags.LicenseFlags_DisplayUserInterface);
+                mEngine.AcquireLicense(ApplicationLicenses.ApplicationLicenses_TestStandDevelopmentSystem, (int)LicenseFlags.LicenseFlags_DisplayUserInterface);
                 mEngine.LoadTypePaletteFilesEx(TypeConflictHandlerTypes.TSConflictHandlerType_FailAll, (int)LoadTypePaletteFilesExConstants.LoadTypePaletteFilesExConstants_LoadFullTypes);
             }
             catch (System.Runtime.InteropServices.COMException COMex)
@@ -206,14 +206,14 @@ namespace UpdateVICalls
             {
                 // This is assuming UI licensing, but since we don't let the user pick which license, this
                 // could fail if the application is licensed improperly and will show a silent dialog!
-                EngineInitializationSettings initSettings = new NationalInstruments.TestStand.Interop.API.EngineInitializationSettings();
+                EngineInitializationSettings initSettings = new EngineInitializationSettings();
                 // This must be set before the engine is created in the constructor. Otherwise it
                 // has no effect on that engine.
                 initSettings.SetInternalStartupOption(InternalStartupOptions.InternalStartupOptions_DisableErrorDialogAndFallback, ApplicationLicenses.ApplicationLicenses_TestStandDebugDeploymentEnvironment);
 
                 // The environment switch is removed from args by reference, so the argument parser
                 // below never sees it.
-                string envFilePath = NationalInstruments.TestStand.Utility.TSHelper.ParseEnvironmentPathFromArgs(ref args, true, null);
+                string envFilePath = TSHelper.ParseEnvironmentPathFromArgs(ref args, true, null);
                 if (envFilePath != null && envFilePath.Length > 0)
                 {
                     initSettings.SetEnvironmentPath(envFilePath);
